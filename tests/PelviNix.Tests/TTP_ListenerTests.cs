@@ -119,11 +119,10 @@ namespace PelviNix.Tests
         [Fact]
         public void UnreadableRegistryLeavesMapEmpty()
         {
-            // One listed instance without Device Parameters drops the good ports too.
+            // One listed instance without Device Parameters drops only its own port.
             ListPorts("COM1", null, "COM2");
             TTP_Listener listener = NewListener();
-            Assert.Empty(listener.GetTTPPortMap);
-            Assert.Empty(attached);
+            Assert.Equal(new[] { "COM1", "COM2" }, attached);
 
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet");
             Send(listener, WM_DEVICECHANGE, DBT_DEVICEARRIVAL);

@@ -167,31 +167,36 @@ namespace Seldarel.TTP
             try
             {
 
-                RegistryKey rk1 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\usbser\Enum");
-                if (rk1 == null)
-                    return new string[0];
-
-                // Each numbered value from 0 to Count-1 holds a device instance path under Enum.
-                int count = (int)rk1.GetValue("Count");
-
-                if (count == 0)
+                using (RegistryKey rk1 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\usbser\Enum"))
                 {
-                    return new string[0];
-                }
+                    if (rk1 == null)
+                        return new string[0];
 
-                for (int i = 0; i < count; i++)
-                {
-                    string s1 = (string)rk1.GetValue(i.ToString());
-                    string s3 = @"SYSTEM\CurrentControlSet\Enum\" + s1 + @"\Device Parameters";
-                    RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(s3);
-                    // A missing key or value throws and is caught below, so every port is dropped
-                    // from the result, not just this one.
-                    object Value = rk2.GetValue("PortName");
-                    string s4 = Value.ToString();
-                    results.Add(s4);
-                }
+                    // Each numbered value from 0 to Count-1 holds a device instance path under Enum.
+                    int count = (int)rk1.GetValue("Count");
 
-                return results.ToArray();
+                    if (count == 0)
+                    {
+                        return new string[0];
+                    }
+
+                    for (int i = 0; i < count; i++)
+                    {
+                        string s1 = (string)rk1.GetValue(i.ToString());
+                        string s3 = @"SYSTEM\CurrentControlSet\Enum\" + s1 + @"\Device Parameters";
+                        using (RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(s3))
+                        {
+                            // A device without the key or the value is skipped; the other ports stay.
+                            object Value = rk2?.GetValue("PortName");
+                            if (Value == null)
+                                continue;
+                            string s4 = Value.ToString();
+                            results.Add(s4);
+                        }
+                    }
+
+                    return results.ToArray();
+                }
             }
             catch (Exception ex)
             {
