@@ -141,8 +141,6 @@ namespace Seldarel.TTP
 
         void fillTTUMap()
         {
-            Class_TTP ttp = new Class_TTP();
-
             // Cleared first, so a failed registry read leaves the list empty.
             TTPList.Clear();
 
