@@ -43,7 +43,7 @@ namespace Seldarel.TTP
             
             // Filled before raising, so ports already connected at startup are reported as
             // attached.
-            fillTTUMap();
+            fillTTPMap();
 
             try
             {
@@ -69,7 +69,7 @@ namespace Seldarel.TTP
             usbDetector.DeviceRemoved += usbDetector_DeviceRemoved;
             usbDetector.QueryRemove += usbDetector_QueryRemove;
 
-            fillTTUMap();
+            fillTTPMap();
         }
 
         private void usbDetector_QueryRemove(object sender, UsbDetectorEventArgs e)
@@ -83,9 +83,9 @@ namespace Seldarel.TTP
 
         private void usbDetector_DeviceRemoved(object sender, UsbDetectorEventArgs e)
         {
-            // Copied before refilling, because fillTTUMap clears TTPList in place.
+            // Copied before refilling, because fillTTPMap clears TTPList in place.
             List<string> oldListe = new List<string>(TTPList);
-            fillTTUMap();                        
+            fillTTPMap();                        
 
             foreach(string portname in oldListe)
             {
@@ -105,7 +105,7 @@ namespace Seldarel.TTP
             try
             {
                 List<string> oldListe = new List<string>(TTPList);
-                fillTTUMap();
+                fillTTPMap();
 
                 foreach (string portname in TTPList)
                 {
@@ -139,7 +139,7 @@ namespace Seldarel.TTP
             get { return TTPList; }
         }
 
-        void fillTTUMap()
+        void fillTTPMap()
         {
             // Cleared first, so a failed registry read leaves the list empty.
             TTPList.Clear();
