@@ -180,16 +180,14 @@ namespace Seldarel.TTP
 
                     for (int i = 0; i < count; i++)
                     {
-                        string s1 = (string)rk1.GetValue(i.ToString());
-                        string s3 = @"SYSTEM\CurrentControlSet\Enum\" + s1 + @"\Device Parameters";
-                        using (RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(s3))
+                        string instancePath = (string)rk1.GetValue(i.ToString());
+                        using (RegistryKey deviceParameters = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + instancePath + @"\Device Parameters"))
                         {
                             // A device without the key or the value is skipped; the other ports stay.
-                            object Value = rk2?.GetValue("PortName");
-                            if (Value == null)
+                            object portName = deviceParameters?.GetValue("PortName");
+                            if (portName == null)
                                 continue;
-                            string s4 = Value.ToString();
-                            results.Add(s4);
+                            results.Add(portName.ToString());
                         }
                     }
 
